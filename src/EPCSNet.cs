@@ -718,8 +718,7 @@ namespace cyviRix.EPCS
             {
                 return "\nVerifySignature: Empty digestValue, publicKey, digitalSignature";
             }
-            X509Certificate2 x509Cert = new X509Certificate2();
-            x509Cert.Import(Convert.FromBase64String(publicKey));
+            X509Certificate2 x509Cert = new X509Certificate2(Convert.FromBase64String(publicKey));
 
             RSACryptoServiceProvider rsaKey = x509Cert.PublicKey.Key as RSACryptoServiceProvider;
             if (rsaKey == null)
@@ -965,8 +964,7 @@ namespace cyviRix.EPCS
             {
                 return false;
             }
-            X509Certificate2 x509Cert = new X509Certificate2();
-            x509Cert.Import(Convert.FromBase64String(publicKey));
+            X509Certificate2 x509Cert = new X509Certificate2(Convert.FromBase64String(publicKey));
 
             RSACryptoServiceProvider rsaKey = x509Cert.PublicKey.Key as RSACryptoServiceProvider;
             if (rsaKey == null)
@@ -1007,8 +1005,7 @@ namespace cyviRix.EPCS
                                "V+a+Iqjih/sXMmW1kUSyq/RHZyBBPYgReMF/Ey0JJlgnNhghyaskWOJL4jpVVmde3j6BnEJfXtbuxZiaH9WVYQcM8ckhwXuP" +
                                "GmIDlBVq2rZnS7BTswAW9AwqO6fzlbgYgJ6Em9V1uMhiVHPEu7FLO+3OmERMoLCNKZDZ";
 
-            X509Certificate2 x509Cert = new X509Certificate2();
-            x509Cert.Import(Convert.FromBase64String(authority));
+            X509Certificate2 x509Cert = new X509Certificate2(Convert.FromBase64String(authority));
             return x509Cert;
         }
         public static bool VerifyPublicKey(X509Certificate2 cert, bool verifyDateTime = true)
