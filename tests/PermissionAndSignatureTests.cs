@@ -102,11 +102,13 @@ namespace cyviRix.EPCS.Tests
             string signatureValue = (string)signature.Element("SignatureValue");
 
             Assert.False(EPCSNet.ValidateSignatureEnableEPCS(host.SignerEPCS));
-            Assert.Contains("ProviderEPCS.DigitalSignatureXML does not verify", EPCSNet.ExplainSignatureEnableEPCS(host.SignerEPCS));
+            string explanation = EPCSNet.ExplainSignatureEnableEPCS(host.SignerEPCS);
+            Assert.Contains("ProviderEPCS.DigitalSignatureXML does not verify", explanation);
+            Assert.Contains("Chain: [" + host.Server.SigningCertificate.Issuer + "]", explanation);
             Assert.Contains("Public Key does not verify", EPCSNet.ExplainVerifySignature(digest, x509Data, signatureValue, false));
             Assert.False(EPCSNet.VerifySignature(digest, x509Data, signatureValue, false));
             Assert.False(EPCSNet.VerifyPublicKey(host.Server.SigningCertificate, false));
-            Assert.Contains("Chain", EPCSNet.ExplainVerifyPublicKey(host.Server.SigningCertificate, false));
+            Assert.Contains("Thumbprint Not Found", EPCSNet.ExplainVerifyPublicKey(host.Server.SigningCertificate, false));
             Assert.Contains("CN=IdenTrust Global Common Root CA 1", EPCSNet.GetAuthorityCertificate().Subject);
             Assert.Equal("qZk+NkcGgWq6PiVxeFDCbJzQ2J0=", EPCSNet.HashValue("abc"));
         }
