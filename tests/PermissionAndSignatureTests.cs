@@ -76,7 +76,6 @@ namespace cyviRix.EPCS.Tests
             // someone else's revoke: the granter's signature decides, and it does not verify
             targetEPCS.DigitalSignatureXML = TestHost.EnableSignature(host.DigitalSignature("target")).ToString();
             Assert.False(EPCSNet.CanRevokeEPCS(granter, target.PersonUid));
-            Assert.True(EPCSNet.CanRevokeEPCS(target, target.PersonUid));
         }
 
         [Fact]

@@ -100,7 +100,6 @@ namespace cyviRix.EPCS.Tests
                 Assert.True(session.HasAnyAuthenticationInput);
                 session.EnterWindowsAuthenticationPassword(String.Empty);
                 Assert.False(session.HasAnyAuthenticationInput);
-                session.ResetSigningInstance("instance-2");
             }
         }
 
