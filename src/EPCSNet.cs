@@ -787,7 +787,7 @@ namespace cyviRix.EPCS
                 X509Extension Extensions = cert.Extensions["Subject Alternative Name"];
                 if (Extensions != null)
                 {
-                    string[] asn = new AsnEncodedData(Extensions.Oid, Extensions.RawData).Format(false).ToString().Trim().Split(',');
+                    string[] asn = new AsnEncodedData(Extensions.Oid, Extensions.RawData).Format(false).ToString().Trim().Split(',').Select(x => x.Trim()).ToArray();
                     foreach (string ep in asn)
                     {
                         if (ep.StartsWith("RFC822 Name="))
@@ -807,7 +807,7 @@ namespace cyviRix.EPCS
                 X509Extension Extensions = cert.Extensions["Subject Alternative Name"];
                 if (Extensions != null)
                 {
-                    string[] asn = new AsnEncodedData(Extensions.Oid, Extensions.RawData).Format(false).ToString().Trim().Split(',');
+                    string[] asn = new AsnEncodedData(Extensions.Oid, Extensions.RawData).Format(false).ToString().Trim().Split(',').Select(x => x.Trim()).ToArray();
                     foreach (string ep in asn)
                     {
                         if (ep.StartsWith("DNS Name="))
@@ -839,7 +839,7 @@ namespace cyviRix.EPCS
             {
                 return sb.ToString() + "\nASN: X509Extension is null;";
             }
-            string[] ss = new AsnEncodedData(ext.Oid, ext.RawData).Format(false).ToString().Trim().Split(',');
+            string[] ss = new AsnEncodedData(ext.Oid, ext.RawData).Format(false).ToString().Trim().Split(',').Select(x => x.Trim()).ToArray();
             foreach (string s in ss)
             {
                 if (s.StartsWith("RFC822 Name="))
@@ -1041,7 +1041,7 @@ namespace cyviRix.EPCS
                 X509Extension Extensions = cert.Extensions["Subject Alternative Name"];
                 if (Extensions != null)
                 {
-                    string[] asn = new AsnEncodedData(Extensions.Oid, Extensions.RawData).Format(false).ToString().Trim().Split(',');
+                    string[] asn = new AsnEncodedData(Extensions.Oid, Extensions.RawData).Format(false).ToString().Trim().Split(',').Select(x => x.Trim()).ToArray();
                     foreach (string ep in asn)
                     {
                         if (ep.StartsWith("RFC822 Name="))
@@ -1061,7 +1061,7 @@ namespace cyviRix.EPCS
                 X509Extension Extensions = cert.Extensions["Subject Alternative Name"];
                 if (Extensions != null)
                 {
-                    string[] asn = new AsnEncodedData(Extensions.Oid, Extensions.RawData).Format(false).ToString().Trim().Split(',');
+                    string[] asn = new AsnEncodedData(Extensions.Oid, Extensions.RawData).Format(false).ToString().Trim().Split(',').Select(x => x.Trim()).ToArray();
                     foreach (string ep in asn)
                     {
                         if (ep.StartsWith("DNS Name="))
@@ -1258,7 +1258,7 @@ namespace cyviRix.EPCS
             html.Append("<font color='white'>Provider: &nbsp;");
             html.Append("</td>");
             html.Append("<td nowrap class='std' align='left'>");
-            html.Append("<input type='text' id='signerName" + EPCSNetPropertyName + "' name='signerName" + EPCSNetPropertyName + "' readonly style='background-color:#C1C1C1' value='" + _signerFirstName + " " + _signerLastName + "' title='" + _signerFirstName + " " + _signerLastName + "' size='33' />");
+            html.Append("<input type='text' id='signerName" + EPCSNetPropertyName + "' name='signerName" + EPCSNetPropertyName + "' readonly style='background-color:#C1C1C1' value='" + System.Net.WebUtility.HtmlEncode(_signerFirstName + " " + _signerLastName) + "' title='" + System.Net.WebUtility.HtmlEncode(_signerFirstName + " " + _signerLastName) + "' size='33' />");
             html.Append("</td>");
             html.Append("<td nowrap class='std' align='right'>");
             html.Append("&nbsp; &nbsp;");

@@ -97,9 +97,10 @@ namespace cyviRix.EPCS
       bool found = false;
       foreach (PKCS11.Slot slot in slots)
       {
+        PKCS11.Session session = null;
         try
         {
-          PKCS11.Session session = PKCS11.OpenSession(slot, PKCS11.CKF.RW_SESSION | PKCS11.CKF.SERIAL_SESSION);
+          session = PKCS11.OpenSession(slot, PKCS11.CKF.RW_SESSION | PKCS11.CKF.SERIAL_SESSION);
           foreach (PKCS11.Object CertificateObject in session.FindObjects(
             new PKCS11.Attribute(PKCS11.CKA.TOKEN, true),
             new PKCS11.Attribute(PKCS11.CKA.CLASS, 1), // CertificateObject
@@ -119,6 +120,10 @@ namespace cyviRix.EPCS
         catch (Exception )
         {
           // ignore devices not locally connected
+          if (session != null)
+          {
+            session.Close();
+          }
         }
       }
 
@@ -283,7 +288,7 @@ namespace cyviRix.EPCS
                 X509Extension alt = certificateX.Extensions["Subject Alternative Name"];
                 if (alt != null)
                 {
-                  foreach (string alts in new System.Security.Cryptography.AsnEncodedData(alt.Oid, alt.RawData).Format(false).ToString().Trim().Split(','))
+                  foreach (string alts in new System.Security.Cryptography.AsnEncodedData(alt.Oid, alt.RawData).Format(false).ToString().Trim().Split(',').Select(x => x.Trim()))
                     if (alts.StartsWith("RFC822 Name="))
                     {
                       string thisEmailAddress = alts.Substring("RFC822 Name=".Length).ToLower();

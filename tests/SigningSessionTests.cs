@@ -147,9 +147,10 @@ namespace cyviRix.EPCS.Tests
         public void SignatureHTMLShowsTheSignerAndEachSelectablePinType()
         {
             TestHost host = new TestHost();
+            host.SignerEPCS.LastName = "O'Brien";
             string html = host.Session(PinTypeEnum.OTP).GenerateSignatureHTML("epcs");
 
-            Assert.Contains("value='Firstjsmith Lastjsmith'", html);
+            Assert.Contains("value='Firstjsmith O&#39;Brien'", html);
             Assert.Contains("id='OTPCheckepcs'", html);
             Assert.Contains("id='USBCheckepcs'", html);
             Assert.Contains("id='devicePassepcs'", html);
