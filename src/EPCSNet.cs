@@ -498,12 +498,12 @@ namespace cyviRix.EPCS
         }
         public static string GetUserName(ObjectContext objectContext, Guid uid)
         {
-            cyviRix.Prm.BusinessObject.UserPRM userName = new cyviRix.Prm.BusinessObject.UserPRMFactory(objectContext).FindObject(uid);
-            if (userName == null)
+            cyviRix.Prm.BusinessObject.UserPRM user = new cyviRix.Prm.BusinessObject.UserPRMFactory(objectContext).FindObject(uid);
+            if (user == null)
             {
                 return null;
             }
-            return userName.Login;
+            return user.Login;
         }
         protected static ProviderEPCSInfo GetProviderEPCS(cyviRix.Prm.BusinessObject.Provider provider)
         {
@@ -773,10 +773,10 @@ namespace cyviRix.EPCS
                  (x.Certificate.Issuer.Contains("C=US")))))
             {
                 sb.Append("\nVerifyPublicKey: Thumbprint Not Found" + " [" + authority.Thumbprint + "]");
-                IEnumerator _auditView = ch.ChainElements.GetEnumerator();
-                while (_auditView.MoveNext())
+                IEnumerator chainElements = ch.ChainElements.GetEnumerator();
+                while (chainElements.MoveNext())
                 {
-                    X509ChainElement obj = (X509ChainElement)_auditView.Current;
+                    X509ChainElement obj = (X509ChainElement)chainElements.Current;
                     sb.Append("\nChain: [" + obj.Certificate.Issuer + "]" + " - [" + obj.Certificate.Thumbprint + "]");
                 }
                 return sb.ToString();
@@ -784,10 +784,10 @@ namespace cyviRix.EPCS
 
             if (cert.Issuer.Contains("CN=IGC") && cert.Issuer.Contains("OU=IdenTrust"))
             {
-                X509Extension Extensions = cert.Extensions["Subject Alternative Name"];
-                if (Extensions != null)
+                X509Extension extension = cert.Extensions["Subject Alternative Name"];
+                if (extension != null)
                 {
-                    string[] asn = new AsnEncodedData(Extensions.Oid, Extensions.RawData).Format(false).ToString().Trim().Split(',').Select(x => x.Trim()).ToArray();
+                    string[] asn = new AsnEncodedData(extension.Oid, extension.RawData).Format(false).ToString().Trim().Split(',').Select(x => x.Trim()).ToArray();
                     foreach (string ep in asn)
                     {
                         if (ep.StartsWith("RFC822 Name="))
@@ -804,10 +804,10 @@ namespace cyviRix.EPCS
 
             if (cert.Issuer.Contains("CN=IGC Server CA 1") && cert.Issuer.Contains("OU=IdenTrust Global Common") && cert.Issuer.Contains("O=IdenTrust"))
             {
-                X509Extension Extensions = cert.Extensions["Subject Alternative Name"];
-                if (Extensions != null)
+                X509Extension extension = cert.Extensions["Subject Alternative Name"];
+                if (extension != null)
                 {
-                    string[] asn = new AsnEncodedData(Extensions.Oid, Extensions.RawData).Format(false).ToString().Trim().Split(',').Select(x => x.Trim()).ToArray();
+                    string[] asn = new AsnEncodedData(extension.Oid, extension.RawData).Format(false).ToString().Trim().Split(',').Select(x => x.Trim()).ToArray();
                     foreach (string ep in asn)
                     {
                         if (ep.StartsWith("DNS Name="))
@@ -1038,10 +1038,10 @@ namespace cyviRix.EPCS
 
             if (cert.Issuer.Contains("CN=IGC") && cert.Issuer.Contains("OU=IdenTrust"))
             {
-                X509Extension Extensions = cert.Extensions["Subject Alternative Name"];
-                if (Extensions != null)
+                X509Extension extension = cert.Extensions["Subject Alternative Name"];
+                if (extension != null)
                 {
-                    string[] asn = new AsnEncodedData(Extensions.Oid, Extensions.RawData).Format(false).ToString().Trim().Split(',').Select(x => x.Trim()).ToArray();
+                    string[] asn = new AsnEncodedData(extension.Oid, extension.RawData).Format(false).ToString().Trim().Split(',').Select(x => x.Trim()).ToArray();
                     foreach (string ep in asn)
                     {
                         if (ep.StartsWith("RFC822 Name="))
@@ -1058,10 +1058,10 @@ namespace cyviRix.EPCS
 
             if (cert.Issuer.Contains("CN=IGC Server CA 1") && cert.Issuer.Contains("OU=IdenTrust Global Common") && cert.Issuer.Contains("O=IdenTrust"))
             {
-                X509Extension Extensions = cert.Extensions["Subject Alternative Name"];
-                if (Extensions != null)
+                X509Extension extension = cert.Extensions["Subject Alternative Name"];
+                if (extension != null)
                 {
-                    string[] asn = new AsnEncodedData(Extensions.Oid, Extensions.RawData).Format(false).ToString().Trim().Split(',').Select(x => x.Trim()).ToArray();
+                    string[] asn = new AsnEncodedData(extension.Oid, extension.RawData).Format(false).ToString().Trim().Split(',').Select(x => x.Trim()).ToArray();
                     foreach (string ep in asn)
                     {
                         if (ep.StartsWith("DNS Name="))
@@ -1207,9 +1207,9 @@ namespace cyviRix.EPCS
          public string GenerateSignatureHTML(string EPCSNetPropertyName)
         {
             var availablePinTypes = new List<AppService.Core.Models.EPCS.PinTypeEnum>();
-            foreach (AppService.Core.Models.EPCS.PinTypeEnum enumService in Enum.GetValues(typeof(AppService.Core.Models.EPCS.PinTypeEnum)))
+            foreach (AppService.Core.Models.EPCS.PinTypeEnum pinType in Enum.GetValues(typeof(AppService.Core.Models.EPCS.PinTypeEnum)))
             {
-                availablePinTypes.Add(enumService);
+                availablePinTypes.Add(pinType);
             }
             StringBuilder html = new StringBuilder();
             if (!RequireWindowsAuthentication)

@@ -17,7 +17,7 @@ namespace cyviRix.EPCS
         public abstract bool HasAllAuthenticationInput { get; }
         public abstract bool HasAnyAuthenticationInput { get; }
         public abstract DateTime? CertificateExpirationDate();
-        public abstract List<XElement> XmlSignData(PRMServerContext _serverContext, ICorepointClientUtil CorepointClientUtil, Dictionary<Guid, string> dataToSign, string challengeText);
+        public abstract List<XElement> XmlSignData(PRMServerContext serverContext, ICorepointClientUtil CorepointClientUtil, Dictionary<Guid, string> dataToSign, string challengeText);
         public abstract void ResetSigningInstance(string signingInstance);
         public abstract void ResetDeviceAuthenticationUserName(string authenticationUserName);
         public abstract void EnterAuthenticationPassword(string AuthenticationPassword);

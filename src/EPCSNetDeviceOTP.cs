@@ -77,7 +77,7 @@ namespace cyviRix.EPCS
       return null;
     }
 
-    public override List<XElement> XmlSignData(PRMServerContext _serverContext, ICorepointClientUtil CorepointClientUtil, Dictionary<Guid, string> dataToSign, string challengeText)
+    public override List<XElement> XmlSignData(PRMServerContext serverContext, ICorepointClientUtil CorepointClientUtil, Dictionary<Guid, string> dataToSign, string challengeText)
     {
       if (string.IsNullOrEmpty(_signerAuthenticationUserName))
         throw new EPCSNetSignatureException("OTP Exception. Authentication UserName not set.");
@@ -109,7 +109,7 @@ namespace cyviRix.EPCS
 
       string strSoapOutput;
 
-      strSoapOutput = CorepointClientUtil.SendSyncCorepointMessage(_serverContext, "eRxOneTimePassword", requestXml.ToString());
+      strSoapOutput = CorepointClientUtil.SendSyncCorepointMessage(serverContext, "eRxOneTimePassword", requestXml.ToString());
 
       XDocument responseXml = XDocument.Parse(strSoapOutput);
       if (responseXml.GetElementValue<string>("//response/status", string.Empty) != "success")

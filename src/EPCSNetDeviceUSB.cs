@@ -75,7 +75,7 @@ namespace cyviRix.EPCS
       get { return _AuthenticationPassword != null; }
     }
 
-    public override List<XElement> XmlSignData(PRMServerContext _serverContext, ICorepointClientUtil CorepointClientUtil, Dictionary<Guid, string> dataToSign, string challengeText)
+    public override List<XElement> XmlSignData(PRMServerContext serverContext, ICorepointClientUtil CorepointClientUtil, Dictionary<Guid, string> dataToSign, string challengeText)
     {
       if (string.IsNullOrEmpty(_signerAuthenticationUserName))
         throw new EPCSNetSignatureException("USB Exception. Authentication UserName not set.");
@@ -160,7 +160,7 @@ namespace cyviRix.EPCS
               string x509DataEncoded = Convert.ToBase64String(
                 lookingFor.Export(X509ContentType.Cert));
 
-              List<XElement> result2 = new List<XElement>();
+              List<XElement> signatures = new List<XElement>();
               foreach (var dataKVP in dataToSign)
               {
                 string signatureValue = Convert.ToBase64String(rsaCryptoServiceProvider.SignData((Encoding.ASCII.GetBytes(dataKVP.Value)), CryptoConfig.MapNameToOID("SHA1")));
@@ -187,9 +187,9 @@ namespace cyviRix.EPCS
                   new XElement("SignerAuthenticationUserName", _signerAuthenticationUserName),
                   new XElement("SignerDEA", _signerDEA));
 
-                result2.Add(signatureXml.Root);
+                signatures.Add(signatureXml.Root);
               }
-              return result2;
+              return signatures;
             }
         }
       }
