@@ -741,18 +741,17 @@ namespace cyviRix.EPCS
         public static string ExplainVerifyPublicKey(X509Certificate2 cert, bool verifyDateTime = true)
         {
             X509Certificate2 authority = EPCSNet.GetAuthorityCertificate();
-            X509Certificate2 certificate = cert;
 
             X509Chain ch = new X509Chain();
             ch.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
             ch.ChainPolicy.RevocationFlag = X509RevocationFlag.ExcludeRoot;
             ch.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
             ch.ChainPolicy.VerificationTime = verifyDateTime ? DateTime.Now : cert.NotBefore;
-            ch.ChainPolicy.UrlRetrievalTimeout = new TimeSpan(0, 0, 0);
+            ch.ChainPolicy.UrlRetrievalTimeout = TimeSpan.Zero;
             ch.ChainPolicy.ExtraStore.Add(authority);
 
             // cannot check current date nor modify system clock with certificate not valid yet, so ok
-            if (!ch.Build(certificate))
+            if (!ch.Build(cert))
             {
                 string[] errors = (from x in ch.ChainStatus select String.Format("{0} ({1})", x.StatusInformation.Trim(), x.Status)).ToArray();
                 string certificateErrorsString = "Unknown errors.";
@@ -1005,24 +1004,22 @@ namespace cyviRix.EPCS
                                "V+a+Iqjih/sXMmW1kUSyq/RHZyBBPYgReMF/Ey0JJlgnNhghyaskWOJL4jpVVmde3j6BnEJfXtbuxZiaH9WVYQcM8ckhwXuP" +
                                "GmIDlBVq2rZnS7BTswAW9AwqO6fzlbgYgJ6Em9V1uMhiVHPEu7FLO+3OmERMoLCNKZDZ";
 
-            X509Certificate2 x509Cert = new X509Certificate2(Convert.FromBase64String(authority));
-            return x509Cert;
+            return new X509Certificate2(Convert.FromBase64String(authority));
         }
         public static bool VerifyPublicKey(X509Certificate2 cert, bool verifyDateTime = true)
         {
             X509Certificate2 authority = EPCSNet.GetAuthorityCertificate();
-            X509Certificate2 certificate = cert;
 
             X509Chain ch = new X509Chain();
             ch.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
             ch.ChainPolicy.RevocationFlag = X509RevocationFlag.ExcludeRoot;
             ch.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
             ch.ChainPolicy.VerificationTime = verifyDateTime ? DateTime.Now : cert.NotBefore;
-            ch.ChainPolicy.UrlRetrievalTimeout = new TimeSpan(0, 0, 0);
+            ch.ChainPolicy.UrlRetrievalTimeout = TimeSpan.Zero;
             ch.ChainPolicy.ExtraStore.Add(authority);
 
             // cannot check current date nor modify system clock with certificate not valid yet, so ok
-            if (!ch.Build(certificate))
+            if (!ch.Build(cert))
             {
                 return false;
             }

@@ -107,9 +107,7 @@ namespace cyviRix.EPCS
         new XElement("contents", authenticationXml.ToString())
         );
 
-      string strSoapOutput;
-
-      strSoapOutput = CorepointClientUtil.SendSyncCorepointMessage(serverContext, "eRxOneTimePassword", requestXml.ToString());
+      string strSoapOutput = CorepointClientUtil.SendSyncCorepointMessage(serverContext, "eRxOneTimePassword", requestXml.ToString());
 
       XDocument responseXml = XDocument.Parse(strSoapOutput);
       if (responseXml.GetElementValue<string>("//response/status", string.Empty) != "success")

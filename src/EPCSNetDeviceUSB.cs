@@ -414,8 +414,7 @@ namespace cyviRix.EPCS
         throw new EPCSNetSignatureException("Certificate not specified");
 
       byte[] encryptedData = Convert.FromBase64String(encryptedText);
-      byte[] decryptedData;
-      decryptedData = rsa.Decrypt(encryptedData, false);
+      byte[] decryptedData = rsa.Decrypt(encryptedData, false);
       return ASCIIEncoding.UTF8.GetString(decryptedData);
     }
 
